@@ -1,0 +1,147 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace ClientNetwork
+{
+    /// <summary>
+    /// Builds one outgoing message in place: the header sits at the start of the buffer and its
+    /// size field is both the write cursor and the total length.
+    /// </summary>
+    public class PacketSend
+    {
+        private byte[] _data;
+        private int _size;
+
+        public byte[] _Data
+        {
+            get
+            {
+                return _data;
+            }
+        }
+
+        public int _Size
+        {
+            get
+            {
+                return _size;
+            }
+        }
+
+        public UInt16 HeaderID
+        {
+            get
+            {
+                unsafe
+                {
+                    fixed (byte* dataptr = &(this._data[0]))
+                    {
+                        Packet_HEADER* packet = (Packet_HEADER*)dataptr;
+                        return (UInt16)(packet->_Header.id);
+                    }
+                }
+            }
+        }
+        public void Clear(UInt16 opcode)
+        {
+            unsafe
+            {
+                fixed (byte* dataptr = &(this._data[0]))
+                {
+                    Packet_HEADER* packet = (Packet_HEADER*)dataptr;
+                    packet->_Header.id = opcode;
+                    // _Size mirrors the header size so the queue can copy exactly the used bytes.
+                    this._size = packet->_Header.size = (UInt16)Constants.PacketheaderSize;
+                }
+            }
+        }
+        public bool Add<T>(ref T src)
+        {
+            unsafe
+            {
+                fixed (byte* dataptr = &(this._data[0]))
+                {
+                    Packet_HEADER* packet = (Packet_HEADER*)dataptr;
+                    int size = Marshal.SizeOf(src);
+                    // The size field is UInt16, so the total is capped at 65535.
+                    if (((int)(packet->_Header.size) + size) > 65535)
+                        return false;
+                    IntPtr buf = Marshal.AllocHGlobal(size);
+                    // The buffer is freshly allocated, so the fDeleteOld argument of true asks the
+                    // marshaller to free an old structure that was never written there.
+                    Marshal.StructureToPtr(src, buf, true);
+                    Marshal.Copy(buf, _data, packet->_Header.size, size);
+                    this._size = packet->_Header.size += (UInt16)size;
+                    Marshal.FreeHGlobal(buf);
+                }
+                return true;
+            }
+        }
+        public bool Add(ref string src)
+        {
+            unsafe
+            {
+                fixed (byte* dataptr = &(this._data[0]))
+                {
+                    Packet_HEADER* packet = (Packet_HEADER*)dataptr;
+                    int offset = sizeof(UInt16);
+                    //string to byte
+                    if (((int)(packet->_Header.size) + offset) <= 65535)
+                    {
+                        // Encoding.Unicode gives UTF-16LE, two bytes per char for most text,
+                        // matching PacketRecv's decode.
+                        byte[] srcASC = Encoding.Unicode.GetBytes(src);
+                        byte[] len = BitConverter.GetBytes((UInt16)srcASC.Length);
+
+                        Buffer.BlockCopy(len, 0, _data, packet->_Header.size, offset);
+                        // The length prefix is written before the text is checked to fit, so a
+                        // failed Add leaves the prefix inside the message.
+                        packet->_Header.size += (UInt16)offset;
+
+                        if (((int)(packet->_Header.size) + srcASC.Length) > 65535)
+                            return false;
+
+                        Buffer.BlockCopy(srcASC, 0, _data, (int)packet->_Header.size, srcASC.Length);
+                        this._size = packet->_Header.size += (UInt16)srcASC.Length;
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+        }
+
+        public bool Add<T>(ref T[] src, int count)
+        {
+            unsafe
+            {
+                fixed (byte* dataptr = &(this._data[0]))
+                {
+                    Packet_HEADER* packet = (Packet_HEADER*)dataptr;
+                    int size = Marshal.SizeOf(typeof(T));
+                    if (((int)(packet->_Header.size) + size * count) > 65535)
+                        return false;
+                    for (int i = 0; i < count; ++i)
+                    {
+                        IntPtr buf = Marshal.AllocHGlobal(size);
+                        Marshal.StructureToPtr(src[i], buf, true);
+                        Marshal.Copy(buf, _data, packet->_Header.size, size);
+                        Marshal.FreeHGlobal(buf);
+                        packet->_Header.size += (UInt16)size;
+                    }
+                    // _Size is updated once, after all elements are written.
+                    this._size = packet->_Header.size;
+                }
+                return true;
+            }
+        }
+        public PacketSend(UInt16 opcode)
+        {
+            _data = new byte[65535];
+            Clear(opcode);
+        }
+    }
+}
