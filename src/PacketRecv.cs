@@ -62,6 +62,7 @@ namespace ClientNetwork
                     System.Buffer.BlockCopy(src, offset, _data, 0, size);
                 }
             }
+            clear();
         }
 
         public bool parse<T>(ref T dst)
@@ -88,10 +89,9 @@ namespace ClientNetwork
         }
 
         /// <summary>
-        /// The string is received by value, so the decoded text never reaches the caller; only the
-        /// cursor moves and the result reports whether the string fit.
+        /// The decoded text is handed back through dst; the result reports whether the string fit.
         /// </summary>
-        public bool parse(string dst)
+        public bool parse(ref string dst)
         {
             UInt16 len;
             Int32 sizeof_len = sizeof(UInt16);

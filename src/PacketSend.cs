@@ -94,13 +94,11 @@ namespace ClientNetwork
                         byte[] srcASC = Encoding.Unicode.GetBytes(src);
                         byte[] len = BitConverter.GetBytes((UInt16)srcASC.Length);
 
-                        Buffer.BlockCopy(len, 0, _data, packet->_Header.size, offset);
-                        // The length prefix is written before the text is checked to fit, so a
-                        // failed Add leaves the prefix inside the message.
-                        packet->_Header.size += (UInt16)offset;
-
-                        if (((int)(packet->_Header.size) + srcASC.Length) > 65535)
+                        if (((int)(packet->_Header.size) + offset + srcASC.Length) > 65535)
                             return false;
+
+                        Buffer.BlockCopy(len, 0, _data, packet->_Header.size, offset);
+                        packet->_Header.size += (UInt16)offset;
 
                         Buffer.BlockCopy(srcASC, 0, _data, (int)packet->_Header.size, srcASC.Length);
                         this._size = packet->_Header.size += (UInt16)srcASC.Length;

@@ -37,7 +37,7 @@ namespace ClientNetwork
 
         public bool Initialize(int queuesize)
         {
-            // The buffer must exceed two maximum-size messages, e.g. 131071 bytes would be
+            // The buffer must exceed two maximum-size messages, e.g. 131070 bytes would be
             // refused.
             if (65535 * 2 >= queuesize)
                 return false;
@@ -51,8 +51,7 @@ namespace ClientNetwork
         {
             Monitor.Enter(lockobj);
 
-            // The round counters are never incremented, so this full check depends only on their
-            // starting values.
+            // Full when the writer is one round ahead and would reach the unread data.
             if (((_writeround - 1) == _readround) && ((_writeoffset + size) >= _readoffset))
             {
                 Monitor.Exit(lockobj);
@@ -67,7 +66,10 @@ namespace ClientNetwork
             ++_datacount;
 
             if (_writeoffset >= _criticaloffset)
+            {
                 _writeoffset = 0;
+                ++_writeround;
+            }
 
             Monitor.Exit(lockobj);
 
@@ -96,7 +98,10 @@ namespace ClientNetwork
 
             // Reading mirrors the write wrap rule, so both sides jump to 0 at the same point.
             if (_readoffset + packetrecv.Length >= _criticaloffset)
+            {
                 _readoffset = 0;
+                ++_readround;
+            }
             else
                 _readoffset += packetrecv.Length;
 
