@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Stubs;
+using Xunit;
+
+namespace ClientNetwork.Tests
+{
+    public class AsyncNetTests
+    {
+        [Fact]
+        public void SessionsHandMessagesToTheirParserAndReportCloses()
+        {
+            EchoServer server = new EchoServer(0);
+            try
+            {
+                AsyncNet net = new AsyncNet();
+                net.Init(2);
+                ConcurrentQueue<(AsyncSession session, UInt16 id, int value)> parsed = new ConcurrentQueue<(AsyncSession, UInt16, int)>();
+                ConcurrentQueue<AsyncSession> closed = new ConcurrentQueue<AsyncSession>();
+                for (int i = 0; i < 2; ++i)
+                {
+                    net.SetSessionInfo(i, 131071, (recv, session) =>
+                    {
+                        parsed.Enqueue((session, recv.id, recv.parse<int>()));
+                        return recv.id != 99;
+                    }, closed.Enqueue);
+                    net.GetSession(i).Connect("127.0.0.1", server.Port);
+                }
+                Assert.True(Helpers.Until(() => net.GetSession(0).IsConnected() && net.GetSession(1).IsConnected()));
+
+                for (UInt16 id = 1; id <= 2; ++id)
+                {
+                    for (int i = 0; i < 2; ++i)
+                        net.GetSession(i).Send(Helpers.Message(id, i * 10 + id));
+                    Assert.True(Helpers.Until(() => parsed.Count == 2 * id));
+                }
+                for (int i = 0; i < 2; ++i)
+                {
+                    var mine = parsed.Where(p => p.session == net.GetSession(i)).Select(p => ((int)p.id, p.value));
+                    Assert.Equal(new[] { (1, i * 10 + 1), (2, i * 10 + 2) }, mine);
+                }
+
+                // A parser returning false closes only its own session.
+                net.GetSession(0).Send(Helpers.Message(99, 0));
+                Assert.True(Helpers.Until(() => closed.Count == 1));
+                Assert.False(net.GetSession(0).IsConnected());
+                Assert.True(net.GetSession(1).IsConnected());
+                net.GetSession(1).DisConnect();
+                Assert.Equal(new[] { net.GetSession(0), net.GetSession(1) }, closed);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}
