@@ -381,7 +381,13 @@ namespace ClientNetwork
             Disconnect(false);
         }
 
-        private bool Header_decrypt(byte[] low_buffer) { return true; }
+        private bool Header_decrypt(byte[] low_buffer) {
+            int len = 0;
+            if (!_descrypt.decrypt(low_buffer, _buffer.get_read_pos(), Constants.PacketheaderSize,
+                            low_buffer, _buffer.get_read_pos(), out len) || len != Constants.PacketheaderSize)
+                throw new Exception("decrypt fail");
+            return true;
+        }
 
         private void Default_Error_Handler(string msg) { System.Console.WriteLine(msg); }
     }
