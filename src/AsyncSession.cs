@@ -190,7 +190,7 @@ namespace ClientNetwork {
             if (!IsConnected())
                 return;
 
-            if (0 < m_kSendQueue.Enqueue(packetsend))
+            if (packetsend._Size == m_kSendQueue.Enqueue(packetsend))
                 Send();
         }
 
@@ -222,7 +222,8 @@ namespace ClientNetwork {
                 if (iSize == 0)
                     DisConnect();
 
-                m_kSendQueue.Dequeue(iSize);
+                if (0 < m_kSendQueue.Dequeue(iSize))
+                    Send();
             } catch (SocketException se) {
                 Debug.WriteLine("SendCallBack " + se.Message);
                 DisConnect();

@@ -82,10 +82,11 @@ namespace ClientNetwork
             }
 
             _cur_size += send._Size;
+            int ret = _cur_size;
 
             Monitor.Exit(lockobj);
 
-            return _cur_size;
+            return ret;
         }
 
         /// <summary>
@@ -115,7 +116,7 @@ namespace ClientNetwork
             return ret;
         }
 
-        public void Dequeue(int size)
+        public int Dequeue(int size)
         {
             Monitor.Enter(lockobj);
 
@@ -125,9 +126,9 @@ namespace ClientNetwork
                 throw new System.Exception("_writeoffset_inverted=" + this._writeoffset_inverted + " readoffset+size=" + (_readoffset + size) + " writeoffset=" + _writeoffset + "Send Buffer Underflow");
             }
 
-            // Once the reader reaches the wrap point, the tail has been consumed and reading
+            // Once the reader reaches the end marker, the tail has been consumed and reading
             // restarts at 0.
-            if (_readoffset + size >= _criticaloffset)
+            if (this._writeoffset_inverted && _readoffset + size >= _endoffset)
             {
                 // Resets the end marker to the wrap threshold once the reader has wrapped.
                 this._endoffset = _criticaloffset;
@@ -141,8 +142,11 @@ namespace ClientNetwork
 
             // size may be a partial send; the remaining bytes stay at the new read offset.
             this._cur_size -= size;
+            int ret = _cur_size;
 
             Monitor.Exit(lockobj);
+
+            return ret;
         }
 
 

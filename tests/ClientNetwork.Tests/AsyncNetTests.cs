@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Stubs;
 using Xunit;
 
@@ -53,6 +57,45 @@ namespace ClientNetwork.Tests
             {
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void SendsQueuedWhileTheServerIsNotReadingAllArriveOnce()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Server.ReceiveBufferSize = 4096;
+            listener.Start();
+            Task<Socket> accept = listener.AcceptSocketAsync();
+            AsyncNet net = new AsyncNet();
+            net.Init(1);
+            net.SetSessionInfo(0, 1 << 23, (recv, session) => true, null);
+            net.GetSession(0).Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            Assert.True(accept.Wait(5000));
+            using Socket server = accept.Result;
+            listener.Stop();
+            Assert.True(Helpers.Until(() => net.GetSession(0).IsConnected()));
+
+            List<byte> expected = new List<byte>();
+            for (UInt16 id = 0; id < 200; ++id)
+            {
+                byte[] body = new byte[30000];
+                Array.Fill(body, (byte)id);
+                PacketSend send = new PacketSend(id);
+                send.Add(ref body, body.Length);
+                net.GetSession(0).Send(send);
+                expected.AddRange(send._Data.AsSpan(0, send._Size).ToArray());
+            }
+            List<byte> received = new List<byte>();
+            byte[] buffer = new byte[65536];
+            server.ReceiveTimeout = 2000;
+            try
+            {
+                for (int n; received.Count < expected.Count && (n = server.Receive(buffer)) > 0; )
+                    received.AddRange(buffer.AsSpan(0, n).ToArray());
+            }
+            catch (SocketException) { }
+            Assert.Equal(expected, received);
+            net.GetSession(0).DisConnect();
         }
     }
 }

@@ -59,10 +59,12 @@ namespace ClientNetwork.Tests
 
             List<byte> sent = new List<byte>();
             byte[] buffer = null;
+            // Partial sends, as a socket may make, one of them ending past the wrap threshold.
             while (queue.FrontData(ref buffer, out int offset, out int size))
             {
-                sent.AddRange(buffer.AsSpan(offset, size).ToArray());
-                queue.Dequeue(size);
+                int part = Math.Min(size, 20000);
+                sent.AddRange(buffer.AsSpan(offset, part).ToArray());
+                queue.Dequeue(part);
             }
             List<byte> expected = new List<byte>();
             for (int i = 1; i < 4; ++i)
