@@ -147,6 +147,7 @@ namespace ClientNetwork
         {
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             clientSocket.NoDelay = true;
+            bConnect = true;
 
             AsyncCallback callBack = new AsyncCallback(bwConnectorRunWorkerCompleted);
             // Setup connection timeout event
@@ -161,9 +162,16 @@ namespace ClientNetwork
         public bool Disconnect(bool bSelf)
         {
             Monitor.Enter(lockobj);
-            if (bConnect == true && bSelf == false)
+            if (bConnect == true && bSelf == false && null != eDisconnected)
             {            
-                this.eDisconnected(clientSocket.Handle, null);
+                try
+                {
+                    this.eDisconnected(clientSocket.Handle, null);
+                }
+                catch (Exception handler_exception)
+                {
+                    this.eError(handler_exception.Message);
+                }
             }
 
             // Make sure Connection timeout events are unhooked.  
@@ -325,6 +333,9 @@ namespace ClientNetwork
 
                     if (!_send_queue.FrontData(ref low_buffer, out iSendFrontPos, out iSendSize)) {
                         _send_event.Reset();
+                        // A Send that enqueued and signalled just before the reset is not lost.
+                        if (0 < _send_queue._Size)
+                            _send_event.Set();
                         Monitor.Exit(lockobj);
                         continue;
                     }

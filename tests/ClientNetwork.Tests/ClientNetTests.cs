@@ -50,6 +50,26 @@ namespace ClientNetwork.Tests
         }
 
         [Fact]
+        public void ServerCloseClosesWithoutOrWithAThrowingDisconnectHandler()
+        {
+            EchoServer server = new EchoServer(0);
+            List<ClientNet> clients = new List<ClientNet>();
+            foreach (ClientNet.DisconnectedEventHandler handler in new ClientNet.DisconnectedEventHandler[] { null, (sender, e) => throw new Exception("handler failed") })
+            {
+                ClientNet client = new ClientNet();
+                client.relpace_error_handler(msg => { lock (errors) errors.Add(msg); });
+                Assert.True(client.InitializeNoDNS("127.0.0.1", server.Port, 131071, null, null, handler));
+                client.Connect();
+                Assert.True(Helpers.Until(() => client.Connected));
+                clients.Add(client);
+            }
+            server.Stop();
+            Assert.True(Helpers.Until(() => !clients[0].Connected && !clients[1].Connected));
+            lock (errors)
+                Assert.Contains("handler failed", errors);
+        }
+
+        [Fact]
         public void ConnectingWhereNothingListensFails()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
