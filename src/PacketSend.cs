@@ -68,9 +68,7 @@ namespace ClientNetwork
                     if (((int)(packet->_Header.size) + size) > 65535)
                         return false;
                     IntPtr buf = Marshal.AllocHGlobal(size);
-                    // The buffer is freshly allocated, so the fDeleteOld argument of true asks the
-                    // marshaller to free an old structure that was never written there.
-                    Marshal.StructureToPtr(src, buf, true);
+                    Marshal.StructureToPtr(src, buf, false);
                     Marshal.Copy(buf, _data, packet->_Header.size, size);
                     this._size = packet->_Header.size += (UInt16)size;
                     Marshal.FreeHGlobal(buf);
@@ -125,7 +123,7 @@ namespace ClientNetwork
                     for (int i = 0; i < count; ++i)
                     {
                         IntPtr buf = Marshal.AllocHGlobal(size);
-                        Marshal.StructureToPtr(src[i], buf, true);
+                        Marshal.StructureToPtr(src[i], buf, false);
                         Marshal.Copy(buf, _data, packet->_Header.size, size);
                         Marshal.FreeHGlobal(buf);
                         packet->_Header.size += (UInt16)size;
