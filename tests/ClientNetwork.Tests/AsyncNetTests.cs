@@ -78,10 +78,7 @@ namespace ClientNetwork.Tests
             List<byte> expected = new List<byte>();
             for (UInt16 id = 0; id < 200; ++id)
             {
-                byte[] body = new byte[30000];
-                Array.Fill(body, (byte)id);
-                PacketSend send = new PacketSend(id);
-                send.Add(ref body, body.Length);
+                PacketSend send = Helpers.Filled(id, 30000);
                 net.GetSession(0).Send(send);
                 expected.AddRange(send._Data.AsSpan(0, send._Size).ToArray());
             }

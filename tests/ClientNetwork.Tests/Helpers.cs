@@ -24,5 +24,14 @@ namespace ClientNetwork.Tests
             send.Add(ref value);
             return send;
         }
+
+        public static PacketSend Filled(UInt16 id, int bodySize)
+        {
+            byte[] body = new byte[bodySize];
+            Array.Fill(body, (byte)(id + 1));
+            PacketSend send = new PacketSend(id);
+            send.Add(ref body, bodySize);
+            return send;
+        }
     }
 }

@@ -6,15 +6,6 @@ namespace ClientNetwork.Tests
 {
     public class QueueTests
     {
-        private static PacketSend Filled(UInt16 id, int bodySize)
-        {
-            byte[] body = new byte[bodySize];
-            Array.Fill(body, (byte)(id + 1));
-            PacketSend send = new PacketSend(id);
-            send.Add(ref body, bodySize);
-            return send;
-        }
-
         [Fact]
         public void FullQueueRefusesOverwritingUnreadMessages()
         {
@@ -23,7 +14,7 @@ namespace ClientNetwork.Tests
             List<PacketSend> accepted = new List<PacketSend>();
             for (UInt16 id = 0; id < 6; ++id)
             {
-                PacketSend send = Filled(id, 30000);
+                PacketSend send = Helpers.Filled(id, 30000);
                 if (queue.Enqueue(send._Data, 0, send._Size))
                     accepted.Add(send);
             }
@@ -39,7 +30,7 @@ namespace ClientNetwork.Tests
                 Assert.Equal(accepted[i]._Data.AsSpan(Constants.PacketheaderSize, body.Length).ToArray(), body);
             }
             Assert.False(queue.Dequeue(recv));
-            PacketSend again = Filled(9, 30000);
+            PacketSend again = Helpers.Filled(9, 30000);
             Assert.True(queue.Enqueue(again._Data, 0, again._Size));
         }
 
@@ -48,13 +39,13 @@ namespace ClientNetwork.Tests
         {
             SendQueue queue = new SendQueue();
             Assert.True(queue.Initialize(131071));
-            PacketSend[] sends = { Filled(0, 30000), Filled(1, 30000), Filled(2, 30000), Filled(3, 30000) };
+            PacketSend[] sends = { Helpers.Filled(0, 30000), Helpers.Filled(1, 30000), Helpers.Filled(2, 30000), Helpers.Filled(3, 30000) };
             queue.Enqueue(sends[0]);
             queue.Enqueue(sends[1]);
             queue.Enqueue(sends[2]);
             queue.Dequeue(sends[0]._Size);
             queue.Enqueue(sends[3]);
-            Exception overflow = Assert.Throws<Exception>(() => queue.Enqueue(Filled(4, 30000)));
+            Exception overflow = Assert.Throws<Exception>(() => queue.Enqueue(Helpers.Filled(4, 30000)));
             Assert.Equal("Send Buffer Overflow", overflow.Message);
 
             List<byte> sent = new List<byte>();
