@@ -39,7 +39,7 @@ namespace ClientNetwork {
 
             if (m_kDescrypt == null) {
                 m_kDescrypt = new CNotuse_Descrypt();
-                m_kBuffer = new CBuffer(65535);
+                m_kBuffer = new CBuffer(Constants.MaxpacketSize);
                 m_kQueue = new Queue();
                 m_kSendQueue = new SendQueue();
                 m_kQueue.Initialize(iQueuesize);

@@ -45,25 +45,25 @@ namespace ClientNetwork
         public unsafe bool decrypt(byte[] encrypted_data, int encrypted_start_pos, int encrypted_size, byte[] data, int data_start_pos, out int data_size)
         {
             int crc_value = 0;
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < KEY_SIZE; ++i)
                 _process_key[i] = (byte)(encrypted_data[encrypted_start_pos + i] ^ _sync_key[i]);
 
-            System.Buffer.BlockCopy(encrypted_data, encrypted_start_pos, _sync_key, 0, 4);
+            System.Buffer.BlockCopy(encrypted_data, encrypted_start_pos, _sync_key, 0, KEY_SIZE);
 
-            fixed (byte* p = &encrypted_data[encrypted_start_pos + 4]) {
+            fixed (byte* p = &encrypted_data[encrypted_start_pos + KEY_SIZE]) {
                 crc_value = *((int*)p);
             }
 
-            if (crc_value == get_hash_value(encrypted_data, encrypted_start_pos + 8, encrypted_size - 8))
+            if (crc_value == get_hash_value(encrypted_data, encrypted_start_pos + ENCRYPT_INFO_SIZE, encrypted_size - ENCRYPT_INFO_SIZE))
             {
                 data_size = encrypted_size;
                 return true;
             }
 
-            for (int i = 8; i < encrypted_size; ++i)
-                data[encrypted_start_pos + i] = (byte)(encrypted_data[encrypted_start_pos + i] ^ _process_key[i % 4]);
+            for (int i = ENCRYPT_INFO_SIZE; i < encrypted_size; ++i)
+                data[encrypted_start_pos + i] = (byte)(encrypted_data[encrypted_start_pos + i] ^ _process_key[i % KEY_SIZE]);
 
-            if (crc_value != get_hash_value(data, encrypted_start_pos + 8, encrypted_size - 8))
+            if (crc_value != get_hash_value(data, encrypted_start_pos + ENCRYPT_INFO_SIZE, encrypted_size - ENCRYPT_INFO_SIZE))
             {
                 data_size = 0;
                 return false;

@@ -205,7 +205,7 @@ namespace ClientNetwork
             // The cursor only needs the header size constant, so it can be set before the buffer
             // exists.
             this.clear();
-            _data = new byte[65535];
+            _data = new byte[Constants.MaxpacketSize];
 
         }
     }

@@ -65,7 +65,7 @@ namespace ClientNetwork
                     Packet_HEADER* packet = (Packet_HEADER*)dataptr;
                     int size = Marshal.SizeOf(src);
                     // The size field is UInt16, so the total is capped at 65535.
-                    if (((int)(packet->_Header.size) + size) > 65535)
+                    if (((int)(packet->_Header.size) + size) > Constants.MaxpacketSize)
                         return false;
                     IntPtr buf = Marshal.AllocHGlobal(size);
                     Marshal.StructureToPtr(src, buf, false);
@@ -85,14 +85,14 @@ namespace ClientNetwork
                     Packet_HEADER* packet = (Packet_HEADER*)dataptr;
                     int offset = sizeof(UInt16);
                     //string to byte
-                    if (((int)(packet->_Header.size) + offset) <= 65535)
+                    if (((int)(packet->_Header.size) + offset) <= Constants.MaxpacketSize)
                     {
                         // Encoding.Unicode gives UTF-16LE, two bytes per char for most text,
                         // matching PacketRecv's decode.
                         byte[] srcASC = Encoding.Unicode.GetBytes(src);
                         byte[] len = BitConverter.GetBytes((UInt16)srcASC.Length);
 
-                        if (((int)(packet->_Header.size) + offset + srcASC.Length) > 65535)
+                        if (((int)(packet->_Header.size) + offset + srcASC.Length) > Constants.MaxpacketSize)
                             return false;
 
                         Buffer.BlockCopy(len, 0, _data, packet->_Header.size, offset);
@@ -118,7 +118,7 @@ namespace ClientNetwork
                 {
                     Packet_HEADER* packet = (Packet_HEADER*)dataptr;
                     int size = Marshal.SizeOf(typeof(T));
-                    if (((int)(packet->_Header.size) + size * count) > 65535)
+                    if (((int)(packet->_Header.size) + size * count) > Constants.MaxpacketSize)
                         return false;
                     for (int i = 0; i < count; ++i)
                     {
@@ -136,7 +136,7 @@ namespace ClientNetwork
         }
         public PacketSend(UInt16 opcode)
         {
-            _data = new byte[65535];
+            _data = new byte[Constants.MaxpacketSize];
             Clear(opcode);
         }
     }

@@ -39,11 +39,11 @@ namespace ClientNetwork
         {
             // The buffer must exceed two maximum-size messages, e.g. 131070 bytes would be
             // refused.
-            if (65535 * 2 >= queuesize)
+            if (Constants.MaxpacketSize * 2 >= queuesize)
                 return false;
             _qbuffer = new byte[queuesize];
             Clear();
-            _criticaloffset = queuesize - 65535;
+            _criticaloffset = queuesize - Constants.MaxpacketSize;
             return true;
         }
 

@@ -46,11 +46,11 @@ namespace ClientNetwork
         }
         public bool Initialize(int queuesize)
         {
-            if (65535 * 2 >= queuesize)
+            if (Constants.MaxpacketSize * 2 >= queuesize)
                 return false;
             _qbuffer = new byte[queuesize];
 
-            _criticaloffset = queuesize - 65535;
+            _criticaloffset = queuesize - Constants.MaxpacketSize;
             _max_size = queuesize;
 
             Clear();
