@@ -153,7 +153,7 @@ namespace ClientNetwork {
                                 DisConnect();
                                 return;
                             }
-                            bEncrypt = (m_kBuffer.get_used_size() >= pt->_Header.size) ? true : false;
+                            bEncrypt = m_kBuffer.get_used_size() >= pt->_Header.size;
                             if (!bEncrypt)
                                 break;
                             m_kQueue.Enqueue(low_buffer, m_kBuffer.get_read_pos(), pt->_Header.size);
@@ -241,7 +241,7 @@ namespace ClientNetwork {
             if (!br){
                 throw new Exception("decrypt fail");
             }
-            br = (len == Constants.PacketheaderSize) ? true : false;
+            br = len == Constants.PacketheaderSize;
             if (!br) {
                 throw new Exception("decrypt fail");
             }

@@ -37,7 +37,7 @@ namespace ClientNetwork
 
             for (int i = 0; i < buffer_size; ++i)
             {
-                hash = hash * b + (int)(buffer[buffer_start_pos + i]);
+                hash = hash * b + buffer[buffer_start_pos + i];
                 b = b * a;
             }
             return hash;

@@ -127,7 +127,7 @@ namespace ClientNetwork
             {
                 if (IPHost.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
                 {
-                    remoteEP = new IPEndPoint(System.Net.IPAddress.Parse(IPHost.AddressList[i].ToString()), port);
+                    remoteEP = new IPEndPoint(IPHost.AddressList[i], port);
                     break;
                 }
             }
@@ -374,7 +374,7 @@ namespace ClientNetwork
                             Packet_HEADER* pt = (Packet_HEADER*)p;
                             if (pt->_Header.size < Constants.PacketheaderSize || pt->_Header.size > _buffer.get_max_size())
                                 throw new Exception("invalid packet size");
-                            bRead = (_buffer.get_used_size() >= pt->_Header.size) ? true : false;
+                            bRead = _buffer.get_used_size() >= pt->_Header.size;
                             if (!bRead)
                                 break;
                             _queue.Enqueue(low_buffer, _buffer.get_read_pos(), pt->_Header.size);

@@ -17,7 +17,7 @@ namespace ClientNetwork
         /// Total message size from the header, header included; this is how far Dequeue advances
         /// the ring.
         /// </summary>
-        public UInt16 Length { get { unsafe { fixed (byte* dataptr = &(this._data[0])) { Packet_HEADER* pkt = (Packet_HEADER*)dataptr; return (UInt16)(pkt->_Header.size); } } } }
+        public UInt16 Length { get { unsafe { fixed (byte* dataptr = &(this._data[0])) { Packet_HEADER* pkt = (Packet_HEADER*)dataptr; return pkt->_Header.size; } } } }
 
         public UInt16 id
         {
@@ -28,7 +28,7 @@ namespace ClientNetwork
                     fixed (byte* dataptr = &(this._data[0]))
                     {
                         Packet_HEADER* pkt = (Packet_HEADER*)dataptr;
-                        return (UInt16)(pkt->_Header.id);
+                        return pkt->_Header.id;
                     }
                 }
             }

@@ -38,7 +38,7 @@ namespace ClientNetwork
                     fixed (byte* dataptr = &(this._data[0]))
                     {
                         Packet_HEADER* packet = (Packet_HEADER*)dataptr;
-                        return (UInt16)(packet->_Header.id);
+                        return packet->_Header.id;
                     }
                 }
             }
@@ -65,7 +65,7 @@ namespace ClientNetwork
                     Packet_HEADER* packet = (Packet_HEADER*)dataptr;
                     int size = Marshal.SizeOf(src);
                     // The size field is UInt16, so the total is capped at 65535.
-                    if (((int)(packet->_Header.size) + size) > Constants.MaxpacketSize)
+                    if ((packet->_Header.size + size) > Constants.MaxpacketSize)
                         return false;
                     IntPtr buf = Marshal.AllocHGlobal(size);
                     Marshal.StructureToPtr(src, buf, false);
@@ -85,20 +85,20 @@ namespace ClientNetwork
                     Packet_HEADER* packet = (Packet_HEADER*)dataptr;
                     int offset = sizeof(UInt16);
                     //string to byte
-                    if (((int)(packet->_Header.size) + offset) <= Constants.MaxpacketSize)
+                    if ((packet->_Header.size + offset) <= Constants.MaxpacketSize)
                     {
                         // Encoding.Unicode gives UTF-16LE, two bytes per char for most text,
                         // matching PacketRecv's decode.
                         byte[] srcASC = Encoding.Unicode.GetBytes(src);
                         byte[] len = BitConverter.GetBytes((UInt16)srcASC.Length);
 
-                        if (((int)(packet->_Header.size) + offset + srcASC.Length) > Constants.MaxpacketSize)
+                        if ((packet->_Header.size + offset + srcASC.Length) > Constants.MaxpacketSize)
                             return false;
 
                         Buffer.BlockCopy(len, 0, _data, packet->_Header.size, offset);
                         packet->_Header.size += (UInt16)offset;
 
-                        Buffer.BlockCopy(srcASC, 0, _data, (int)packet->_Header.size, srcASC.Length);
+                        Buffer.BlockCopy(srcASC, 0, _data, packet->_Header.size, srcASC.Length);
                         this._size = packet->_Header.size += (UInt16)srcASC.Length;
                     }
                     else
@@ -118,7 +118,7 @@ namespace ClientNetwork
                 {
                     Packet_HEADER* packet = (Packet_HEADER*)dataptr;
                     int size = Marshal.SizeOf(typeof(T));
-                    if (((int)(packet->_Header.size) + size * count) > Constants.MaxpacketSize)
+                    if ((packet->_Header.size + size * count) > Constants.MaxpacketSize)
                         return false;
                     for (int i = 0; i < count; ++i)
                     {
