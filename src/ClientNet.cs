@@ -152,7 +152,7 @@ namespace ClientNetwork
             AsyncCallback callBack = new AsyncCallback(bwConnectorRunWorkerCompleted);
             // Setup connection timeout event
             m_connectTimer = new System.Timers.Timer(CONNECT_TIMEOUT);
-            m_connectTimer.Elapsed += (param0, param1) => { bwConnectorRunWorkerElapsed(clientSocket, m_connectTimer); };
+            m_connectTimer.Elapsed += (sender, e) => { bwConnectorRunWorkerElapsed(clientSocket, m_connectTimer); };
             m_connectTimer.Start();
 
             clientSocket.BeginConnect(remoteEP, callBack, clientSocket);

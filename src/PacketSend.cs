@@ -89,17 +89,17 @@ namespace ClientNetwork
                     {
                         // Encoding.Unicode gives UTF-16LE, two bytes per char for most text,
                         // matching PacketRecv's decode.
-                        byte[] srcASC = Encoding.Unicode.GetBytes(src);
-                        byte[] len = BitConverter.GetBytes((UInt16)srcASC.Length);
+                        byte[] srcBytes = Encoding.Unicode.GetBytes(src);
+                        byte[] len = BitConverter.GetBytes((UInt16)srcBytes.Length);
 
-                        if ((packet->_Header.size + offset + srcASC.Length) > Constants.MaxpacketSize)
+                        if ((packet->_Header.size + offset + srcBytes.Length) > Constants.MaxpacketSize)
                             return false;
 
                         Buffer.BlockCopy(len, 0, _data, packet->_Header.size, offset);
                         packet->_Header.size += (UInt16)offset;
 
-                        Buffer.BlockCopy(srcASC, 0, _data, packet->_Header.size, srcASC.Length);
-                        this._size = packet->_Header.size += (UInt16)srcASC.Length;
+                        Buffer.BlockCopy(srcBytes, 0, _data, packet->_Header.size, srcBytes.Length);
+                        this._size = packet->_Header.size += (UInt16)srcBytes.Length;
                     }
                     else
                     {
